@@ -19,7 +19,7 @@ namespace OraoX
 			base.OnCreate (savedInstance);
 
 			// Inflates the preference screen from the XML resource.
-			AddPreferencesFromResource (Resource.Xml.test);
+			AddPreferencesFromResource (Resource.Xml.preferences);
 		}
 		
 	}
