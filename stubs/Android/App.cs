@@ -85,10 +85,6 @@ namespace Android.App
 
 	public class AlertDialog
 	{
-		readonly string text;
-
-		AlertDialog(string text) { this.text = text; }
-
 		public class Builder
 		{
 			string title = "", message = "";
@@ -110,10 +106,8 @@ namespace Android.App
 					foreach (string line in tv.ToString().Split('\n'))
 						lines.Add("  " + line);
 				StandIn.Phone.Print(string.Join(System.Environment.NewLine, lines));
-				return new AlertDialog(string.Join("\n", lines));
+				return new AlertDialog();
 			}
 		}
-
-		public override string ToString() { return text; }
 	}
 }

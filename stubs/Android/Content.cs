@@ -10,10 +10,7 @@ namespace Android.Content
 {
 	public enum FileCreationMode { Private = 0 }
 
-	public class DialogClickEventArgs : EventArgs
-	{
-		public int Which { get; set; }
-	}
+	public class DialogClickEventArgs : EventArgs { }
 
 	public class Context
 	{

@@ -6,7 +6,7 @@ using SkiaSharp;
 
 namespace Android.Graphics
 {
-	public enum Format { Unknown = 0, Rgba8888 = 1 }
+	public enum Format { Rgba8888 = 1 }
 
 	public struct Color
 	{
