@@ -224,15 +224,11 @@ namespace StandIn
 			lock (soundLock) sound.AddRange(buffer.Take(count));
 		}
 
-		public static byte[] Sound()
-		{
-			lock (soundLock) return sound.ToArray();
-		}
-
 		/// <summary>Writes the sound played so far as 8-bit mono PCM.</summary>
 		public static void SaveWav(string file)
 		{
-			byte[] samples = Sound();
+			byte[] samples;
+			lock (soundLock) samples = sound.ToArray();
 			using (var w = new BinaryWriter(File.Create(file))) {
 				w.Write("RIFF".ToCharArray()); w.Write(36 + samples.Length); w.Write("WAVEfmt ".ToCharArray());
 				w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(SampleRate); w.Write(SampleRate);

@@ -61,13 +61,12 @@ namespace Host
 		static void Key(string name)
 		{
 			var meta = MetaKeyStates.None;
-			for (string[] parts = name.Split('-'); parts.Length > 1 && parts[0] != ""; parts = name.Split('-')) {
-				string prefix = parts[0].ToLower();
+			for (int dash; (dash = name.IndexOf('-')) > 0; name = name.Substring(dash + 1)) {
+				string prefix = name.Substring(0, dash).ToLower();
 				if (prefix == "shift") meta |= MetaKeyStates.ShiftOn | MetaKeyStates.ShiftLeftOn;
 				else if (prefix == "alt") meta |= MetaKeyStates.AltOn | MetaKeyStates.AltLeftOn;
 				else if (prefix == "ctrl") meta |= MetaKeyStates.CtrlOn | MetaKeyStates.CtrlLeftOn;
 				else break;
-				name = name.Substring(parts[0].Length + 1);
 			}
 			if (!Enum.TryParse(name, out Keycode code) || int.TryParse(name, out _))
 				throw new ArgumentException("unknown key " + name);
