@@ -534,6 +534,8 @@ namespace OraoX
             // Earlier loops are stopped first so two emulator or draw threads never run at once.
             if (orao.isRunning || inLoop) waitQuit();
             orao.quit = false;
+            // Both loops count as running from here, so a call before they begin waits for them.
+            orao.isRunning = inLoop = true;
             ThreadPool.QueueUserWorkItem(o => orao.Run());
             ThreadPool.QueueUserWorkItem(o => DrawLoop());
         }

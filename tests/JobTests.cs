@@ -86,6 +86,19 @@ namespace OraoX.Tests
 			}
 		}
 
+		/// <summary>At maximum speed a second emulator loop on the same processor soon wrecks the program it runs.</summary>
+		[Fact]
+		public void PicksLeaveOneEmulatorLoop()
+		{
+			using (var app = new App("menu Config", "set CPU_speed 0", "back", "menu Start Game", "wait 300", "pick 3", "wait 1000")) {
+				long reads = app.Cpu.kbdReads;
+				Thread.Sleep(300);
+				Assert.True(app.Cpu.kbdReads - reads > 10000);
+				Assert.Equal("SPACE INVADERS", app.Text(1));
+				Assert.Equal("", app.Text(2));
+			}
+		}
+
 		[Fact]
 		public void TapeLoadsIntoVideoRamAfterAnLLine()
 		{
