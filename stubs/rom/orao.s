@@ -16,8 +16,8 @@ old2	= $80		; the rows of the scan before that
 col	= $E0		; cursor, text cell 0-31 across, 0-31 down
 row	= $E1
 inv	= $E2		; $FF draws inverted
-shift	= $E3		; $FF while Shift (17) is held
-ctrl	= $E4		; $FF while Ctrl (29) is held
+shift	= $E3		; $FF while Shift (17) is held, in one of the last three scans
+ctrl	= $E4		; $FF while Ctrl (29) is held, in one of the last three scans
 edge	= $E5		; keys newly pressed
 kidx	= $E6		; index into keys
 sx	= $E7		; row being looked at
@@ -147,8 +147,9 @@ r3	jsr newline
 main	jsr scan
 	jmp main
 
-; read the 20 rows, note Shift and Ctrl, and act on each key that two scans in a row have seen
-; pressed, after one that had not, as a scan can begin before a key and its Shift or Ctrl are set
+; read the 20 rows and act once on each key in the scan after the first that saw it pressed, held
+; or not, as the emulator releases a key 20 row reads after its press; Shift and Ctrl are held for
+; it if this scan, the one before or the one after saw them, as they are set after the key
 scan	ldx #19
 s1	lda ports_lo,x
 	sta ptr
@@ -162,19 +163,22 @@ s1	lda ports_lo,x
 	bpl s1
 	ldy #0
 	lda new+13
+	and old+13
+	and old2+13
 	and #$20
 	bne s2
 	dey
 s2	sty shift
 	ldy #0
 	lda new+19
+	and old+19
+	and old2+19
 	and #$20
 	bne s3
 	dey
 s3	sty ctrl
 	ldx #19
-e1	lda new,x
-	ora old,x
+e1	lda old,x
 	eor #$FF
 	and old2,x
 	sta edge
