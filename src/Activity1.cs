@@ -294,9 +294,8 @@ namespace OraoX
                 case 200007971:
                     if (resultCode == Result.Ok) {
                         Android.Net.Uri uri = data.Data;                    
-                        // Only encoded spaces are decoded; the result is used directly as a local
-                        // file path.
-                        String fname = uri.EncodedPath.Replace("%20", " ");
+                        // The decoded path is used directly as a local file path.
+                        String fname = uri.Path;
 						drawView.LoadRAMfromFile(fname);
                     }					
 					// Timers are reset after every picker, so time spent outside is not counted as

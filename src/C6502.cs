@@ -115,8 +115,9 @@ namespace OraoX
 		public ulong Run(ulong ticks)
 		{
 			// clock counts only the current Run call. The last instruction may go past ticks, so
-			// the returned value can be larger than requested. AddWave's lastWaveAdd is compared
-			// against this per-call counter.
+			// the returned value can be larger than requested. lastWaveAdd moves back with the
+			// clock (wrapping below zero), so AddWave still counts the ticks since the last write.
+			lastWaveAdd -= clock;
 			clock = 0;
 			/* Run for X clock ticks, return how many were executed */
 			while (clock < ticks)

@@ -345,8 +345,8 @@ namespace OraoX
             waitQuit(3000);
             try {
                 string fn = "RAMsnapshot.dmp";
-                System.IO.Stream outStream = Context.OpenFileOutput(fn, FileCreationMode.Private);
-                BinaryWriter binWriter = new BinaryWriter(outStream);
+                using System.IO.Stream outStream = Context.OpenFileOutput(fn, FileCreationMode.Private);
+                using BinaryWriter binWriter = new BinaryWriter(outStream);
                 byte[] lm = new byte[64];
                 int i = 0;
                 lm[i++] = orao.Processor.A;
@@ -514,11 +514,11 @@ namespace OraoX
                 if (dspHz > 0) {
                     long t = orao.getMsec();
                     // At 50 Hz, frame 100 is due 2000 ms after dspT0, and the loop sleeps for
-                    // whatever is left of that. Falling more than 1 s behind resets the baseline
-                    // instead of trying to catch up.
+                    // whatever is left of that. Being more than 1 s ahead or behind resets the
+                    // baseline instead of sleeping that long or trying to catch up.
                     long req = (long)((float)dspCounter / dspHz * 1000.0f);
                     long del = (long)(req - (t - dspT0));
-                    if (del > 1000) {
+                    if (del > 1000 || del < -1000) {
                         dspT0 = orao.getMsec();
                         dspCounter = 0;
                     } else if (del > 0) Thread.Sleep((int)del);
@@ -532,7 +532,7 @@ namespace OraoX
 
         public void RunOrao() {
             // Earlier loops are stopped first so two emulator or draw threads never run at once.
-            if (orao.isRunning || inLoop) waitQuit();
+            while (orao.isRunning || inLoop) waitQuit();
             orao.quit = false;
             // Both loops count as running from here, so a call before they begin waits for them.
             orao.isRunning = inLoop = true;

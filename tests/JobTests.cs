@@ -71,7 +71,7 @@ namespace OraoX.Tests
 		public void LoadFileRestoresASnapshotAndRefusesShortOrMissingFiles()
 		{
 			using (var app = new App("key A", "menu Quick Save", "key B")) {
-				string dmp = Path.Combine(app.DataDir, "saved game.dmp"), small = Path.Combine(app.DataDir, "small.dmp");
+				string dmp = Path.Combine(app.DataDir, "saved game (1).dmp"), small = Path.Combine(app.DataDir, "small.dmp");
 				File.Copy(Path.Combine(app.DataDir, "files", "RAMsnapshot.dmp"), dmp);
 				File.WriteAllBytes(small, new byte[32799]);
 				app.Run("menu Load File", "pick " + small, "key C");

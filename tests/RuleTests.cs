@@ -74,6 +74,12 @@ namespace OraoX.Tests
 			cpu.Run(20 + 450);
 			cpu.AddWave();
 			Assert.Equal(2 + 6, cpu.WavePtr);
+			// COrao.PlayWave starts the next buffer at the clock, then the next Run starts its clock at zero.
+			cpu.lastWaveAdd = cpu.Clock;
+			cpu.WavePtr = 0;
+			cpu.PC = 0x200;
+			cpu.Run(1);
+			Assert.Equal(1, cpu.WavePtr);
 			cpu.WavePtr = cpu.WaveBuf.Length - 2;
 			cpu.AddWave();
 			Assert.Equal(cpu.WaveBuf.Length - 1, cpu.WavePtr);

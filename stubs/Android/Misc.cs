@@ -24,6 +24,8 @@ namespace Android.Net
 		internal Uri(string encodedPath) { EncodedPath = encodedPath; }
 
 		public string EncodedPath { get; }
+
+		public string Path => System.Uri.UnescapeDataString(EncodedPath);
 	}
 }
 
