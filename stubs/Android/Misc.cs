@@ -21,11 +21,9 @@ namespace Android.Net
 {
 	public class Uri
 	{
-		internal Uri(string encodedPath) { EncodedPath = encodedPath; }
+		internal Uri(string encodedPath) { Path = System.Uri.UnescapeDataString(encodedPath); }
 
-		public string EncodedPath { get; }
-
-		public string Path => System.Uri.UnescapeDataString(EncodedPath);
+		public string Path { get; }
 	}
 }
 
