@@ -25,8 +25,7 @@ namespace OraoX
     public class Activity1 : Activity, ISharedPreferencesOnSharedPreferenceChangeListener
     {
         /// <summary>
-        /// OnActivityResult matches these request codes as literal numbers, so any change here must
-        /// be made there as well.
+        /// Request codes: OnActivityResult tells the returning activities apart by them.
         /// </summary>
         const int RES_SELECTED = 200008499;
         const int FILE_SELECT_CODE = 200007971;
@@ -225,14 +224,13 @@ namespace OraoX
         }
 
         public int SelectEmbedded() {
-			int Res = 0;
 			var gamesActivity = new Intent(this, typeof(ListGamesActivity));
 			try {
 				StartActivityForResult(gamesActivity, RES_SELECTED);
 			} catch(Exception e) {
 				Toast.MakeText(this, "ListGamesActivity Intent ERROR !\n" + e.Message, ToastLength.Long).Show();
 			}
-			return Res;
+			return 0;
 		}
 
         public bool LoadInputBox() {
@@ -291,18 +289,16 @@ namespace OraoX
         protected override void OnActivityResult(int requestCode, Result resultCode, Intent data)
         {
             switch (requestCode) {
-                case 200007971:
+                case FILE_SELECT_CODE:
                     if (resultCode == Result.Ok) {
-                        Android.Net.Uri uri = data.Data;                    
                         // The decoded path is used directly as a local file path.
-                        String fname = uri.Path;
-						drawView.LoadRAMfromFile(fname);
+						drawView.LoadRAMfromFile(data.Data.Path);
                     }					
 					// Timers are reset after every picker, so time spent outside is not counted as
 					// missed frames.
 					drawView.resetTimers();
                     break;
-                case 200008499:
+                case RES_SELECTED:
                     if (resultCode == Result.Ok) {
                         String selected = data.GetStringExtra("Selected");
 						// The list returns a bundled asset name without its extension.
@@ -310,7 +306,7 @@ namespace OraoX
                     }					
 					drawView.resetTimers();
                     break;
-                case 200007974: // "config" activity: changes may be done...
+                case CONFIG_EXIT: // "config" activity: changes may be done...
 					if (configWasChanged) {
 						readPreferences();
 					}
