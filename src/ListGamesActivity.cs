@@ -35,10 +35,9 @@ namespace OraoX
 		
 		protected override void OnListItemClick (ListView l, View v, int position, long id)
 		{
-			var t = items[position];
 			var result = new Intent ();
 			// The caller reads the game name from the "Selected" extra.
-			result.PutExtra ("Selected", t);
+			result.PutExtra ("Selected", items[position]);
 			SetResult(Android.App.Result.Ok, result);
 			this.Finish();
 		}
