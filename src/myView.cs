@@ -39,7 +39,7 @@ namespace OraoX
         public Color BackColor = Color.Black;
 
         public COrao orao;
-        Activity A;
+        Activity activity;
         long dspT0;
         ulong dspCounter;
         public float dspHz;
@@ -53,14 +53,14 @@ namespace OraoX
         public Paint BackOnlyOrao;
         public bool useOldROM = false;
         public bool OriginalKeys = false;
-        bool firstPerfsDone = false;
+        bool firstPrefsDone = false;
         
         AudioTrack audioTrack = null;
 
-        string testK = "";
+        string errorText = "";
 
         public myView(Context context) : base(context) {
-            A = (Activity)context;
+            activity = (Activity)context;
             surface_holder = this.Holder;
             surface_holder.AddCallback(this);
             this.Focusable = true;
@@ -120,7 +120,7 @@ namespace OraoX
 		}
 		
         public void SurfaceCreated(ISurfaceHolder holder) {
-            testK = "";
+            errorText = "";
         }
         public void SurfaceDestroyed(ISurfaceHolder holder) { }
         public void SurfaceChanged(ISurfaceHolder holder, Android.Graphics.Format format, int w,int h) { }        
@@ -232,7 +232,7 @@ namespace OraoX
         /// Copies size bytes from the asset into memory starting at addr.
         /// </summary>
         public void LoadFromResource(string resName, ushort addr, ushort size) {
-            BinaryReader binReader = new BinaryReader(A.Assets.Open(resName));
+            BinaryReader binReader = new BinaryReader(activity.Assets.Open(resName));
             orao.Processor.LoadBytes(binReader.ReadBytes(size), 0, addr, size);
             binReader.Close();
         }
@@ -241,22 +241,22 @@ namespace OraoX
         /// The dump is a 32-byte header followed by 32768 bytes of RAM from address 0, so 32800 in
         /// all. The header holds A, P, X, Y and S, then one unused byte, then PC low and high.
         /// </summary>
-        public bool LoadRAMfromBytes(byte[] lm) {        // Load RAM dump
-            if (lm.Length < 32800) return false;
+        public bool LoadRAMfromBytes(byte[] dump) {        // Load RAM dump
+            if (dump.Length < 32800) return false;
             // The threads must be stopped before registers and memory are replaced; if they are
             // still running after 3 s, loading is refused.
             waitQuit(3000);
             if (!orao.isRunning) {
                 int i = 0;
                 orao.Processor.Reset();
-                orao.Processor.A = lm[i++];
-                orao.Processor.P = lm[i++];
-                orao.Processor.X = lm[i++];
-                orao.Processor.Y = lm[i++];
-                orao.Processor.S = lm[i++];
+                orao.Processor.A = dump[i++];
+                orao.Processor.P = dump[i++];
+                orao.Processor.X = dump[i++];
+                orao.Processor.Y = dump[i++];
+                orao.Processor.S = dump[i++];
                 i++;
-                orao.Processor.PC = (ushort)(lm[i] + 256 * lm[i + 1]);
-                orao.Processor.LoadBytes(lm, 32, 0, 32768);
+                orao.Processor.PC = (ushort)(dump[i] + 256 * dump[i + 1]);
+                orao.Processor.LoadBytes(dump, 32, 0, 32768);
                 this.RunOrao();
                 return true;
             }
@@ -265,10 +265,10 @@ namespace OraoX
         /// <summary>
         /// Callers pass at most 32800 bytes, because that is all they read from the file.
         /// </summary>
-        public bool LoadTAPEfromBytes(byte[] lm) {        // Load TAPE dump
-            orao.Processor.LoadTape(lm);
+        public bool LoadTAPEfromBytes(byte[] dump) {        // Load TAPE dump
+            orao.Processor.LoadTape(dump);
             myUtils.htmlMsg(
-				A, "Load TAPE", "*.TAP extension is for TAPE", "To start loaded program, type in Orao:<br>" +
+				activity, "Load TAPE", "*.TAP extension is for TAPE", "To start loaded program, type in Orao:<br>" +
 				 "<b>   * BC  (CR)(CR)<br>"+
 				 "<b>   LMEM \"\" (CR)<br>" +
 				 "<br><b>Alternative</b> is to load RAM save (*.dmp),<br>in which case program will auto start."
@@ -278,10 +278,10 @@ namespace OraoX
 
         public bool LoadRAMfromResource(string resName) {
             try {
-                BinaryReader binReader = new BinaryReader(A.Assets.Open(resName));
-                byte[] lm = binReader.ReadBytes(32800);
+                BinaryReader binReader = new BinaryReader(activity.Assets.Open(resName));
+                byte[] dump = binReader.ReadBytes(32800);
                 binReader.Close();
-                return LoadRAMfromBytes(lm);
+                return LoadRAMfromBytes(dump);
             } catch {
                 return false;
             }
@@ -291,17 +291,17 @@ namespace OraoX
             try {
                 FileStream fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
                 BinaryReader binReader = new BinaryReader(fileStream);
-                byte[] lm = binReader.ReadBytes(32800);
+                byte[] dump = binReader.ReadBytes(32800);
                 binReader.Close();
                 // The file extension alone decides between tape and RAM dump.
                 String ext = System.IO.Path.GetExtension(fileName).ToLower();
                 if (ext == ".tap") {
-                    return LoadTAPEfromBytes(lm);
+                    return LoadTAPEfromBytes(dump);
                 } else {
-                    return LoadRAMfromBytes(lm);
+                    return LoadRAMfromBytes(dump);
                 }
             } catch(Exception ex){
-            	testK = ex.Message;
+            	errorText = ex.Message;
                 return false;
             }
         }
@@ -309,14 +309,14 @@ namespace OraoX
         public bool LoadRAMfromInternal() {
             try {
                 string fn = "RAMsnapshot.dmp";            
-                System.IO.Stream testStream = Context.OpenFileInput(fn);
-                BinaryReader binReader = new BinaryReader(testStream);
-                byte[] lm = binReader.ReadBytes(32800);
+                System.IO.Stream inStream = Context.OpenFileInput(fn);
+                BinaryReader binReader = new BinaryReader(inStream);
+                byte[] dump = binReader.ReadBytes(32800);
                 binReader.Close();
-                return LoadRAMfromBytes(lm);
+                return LoadRAMfromBytes(dump);
             } catch {
                 myUtils.htmlMsg(
-    				A, "Quick Load Error", "No RAM snapshot found!",
+    				activity, "Quick Load Error", "No RAM snapshot found!",
     				" Use <b>'Quick Save'</b> option to save current state.<br>"+
     				" It is useful for mid-game saves/loads.<br>"
     				);
@@ -347,21 +347,21 @@ namespace OraoX
                 string fn = "RAMsnapshot.dmp";
                 using System.IO.Stream outStream = Context.OpenFileOutput(fn, FileCreationMode.Private);
                 using BinaryWriter binWriter = new BinaryWriter(outStream);
-                byte[] lm = new byte[64];
+                byte[] header = new byte[64];
                 int i = 0;
-                lm[i++] = orao.Processor.A;
-                lm[i++] = orao.Processor.P;
-                lm[i++] = orao.Processor.X;
-                lm[i++] = orao.Processor.Y;
-                lm[i++] = orao.Processor.S;
+                header[i++] = orao.Processor.A;
+                header[i++] = orao.Processor.P;
+                header[i++] = orao.Processor.X;
+                header[i++] = orao.Processor.Y;
+                header[i++] = orao.Processor.S;
                 i++;
-                lm[i++] = (byte)(orao.Processor.PC & 255);
-                lm[i++] = (byte)(orao.Processor.PC >> 8);
-                binWriter.Write(lm, 0, 32);
+                header[i++] = (byte)(orao.Processor.PC & 255);
+                header[i++] = (byte)(orao.Processor.PC >> 8);
+                binWriter.Write(header, 0, 32);
                 binWriter.Write(orao.Processor.M, 0, 32768);
                 binWriter.Close();
             } catch (Exception ex) {
-            	testK = ex.Message;
+            	errorText = ex.Message;
                 return false;
             }
             this.RunOrao();
@@ -433,13 +433,13 @@ namespace OraoX
             useOldROM = prefs.GetBoolean("Old_ROM", false);
             // ROMs are loaded on the first call and whenever the choice changes: BASIC at 49152
             // and CRT at 57344, 8192 bytes each.
-            if (useOldROM != old || !firstPerfsDone) {
+            if (useOldROM != old || !firstPrefsDone) {
                 string roms = useOldROM ? "12" : "13";
                 LoadFromResource("BAS" + roms + ".ROM", 49152, 8192);
                 LoadFromResource("CRT" + roms + ".ROM", 57344, 8192);
                 requestReset = true;
             }
-            firstPerfsDone = true;
+            firstPrefsDone = true;
 
             resetTimers();
             
@@ -454,19 +454,19 @@ namespace OraoX
         /// This is not an override; it is called only from DrawLoop on the locked canvas.
         /// </summary>
         protected void onDraw(Canvas canvas) {
-            string K = "";
+            string text = "";
             if (orao.isRunning) {
                 oraoBitmap.SetPixels(OV, 0, 256, 0, 0, 256, 256);
                 canvas.DrawBitmap(oraoBitmap, null, scrArea, paint);
 
                 if (showMHz) // speed [MHz]
-                    K += orao.realCPUspeed.ToString("F") + " MHz / " + string.Format("{0:0}", realDspHz) + " Hz ";
+                    text += orao.realCPUspeed.ToString("F") + " MHz / " + string.Format("{0:0}", realDspHz) + " Hz ";
             }
-            K += testK;
+            text += errorText;
             // Text goes 25 px below the screen but is kept within the view height.
-            float ww = scrArea.Bottom + 25;
-            if (ww > canvHeight) ww = canvHeight - 20;
-            canvas.DrawText(K, 10, ww, paint);
+            float textY = scrArea.Bottom + 25;
+            if (textY > canvHeight) textY = canvHeight - 20;
+            canvas.DrawText(text, 10, textY, paint);
             if (showButtons) {
                 scrButtons.drawButtons(canvas);
             }
@@ -478,15 +478,15 @@ namespace OraoX
         /// </summary>
         protected void FillOV() {
             for (int Y = 0; Y < 256; Y++) {
-                int I = 0x6000 + Y * 32;
-                int IO = Y * 256;
+                int row = 0x6000 + Y * 32;
+                int pixel = Y * 256;
                 for (int X = 0; X < 32; X++) {
-                    byte B = orao.Processor.M[I + X];
+                    byte bits = orao.Processor.M[row + X];
                     for (int N = 0; N < 8; N++) {
-                        if ((B & 1) != 0) OV[IO] = (int)ScreenColor;
-                        else OV[IO] = 0;
-                        IO++;
-                        B = (byte)(B >> 1);
+                        if ((bits & 1) != 0) OV[pixel] = (int)ScreenColor;
+                        else OV[pixel] = 0;
+                        pixel++;
+                        bits = (byte)(bits >> 1);
                     }
                 }
             }
