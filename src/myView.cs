@@ -81,7 +81,7 @@ namespace OraoX
                 	11025,
                 	ChannelConfiguration.Mono,
                 	Android.Media.Encoding.Pcm8bit,
-                	300,
+                	COrao.waveLEN,
                 	AudioTrackMode.Static);
             } catch {
             	// A null track turns sound off; PlayWave checks for it.
@@ -110,7 +110,7 @@ namespace OraoX
 	        				audioTrack.Stop();
 	        				break;
 	        		}
-					audioTrack.Write(orao.Processor.WaveBuf, 0, 300);
+					audioTrack.Write(orao.Processor.WaveBuf, 0, COrao.waveLEN);
 					audioTrack.ReloadStaticData();
 					audioTrack.Play();
             } catch {
@@ -516,8 +516,8 @@ namespace OraoX
                     // At 50 Hz, frame 100 is due 2000 ms after dspT0, and the loop sleeps for
                     // whatever is left of that. Being more than 1 s ahead or behind resets the
                     // baseline instead of sleeping that long or trying to catch up.
-                    long req = (long)((float)dspCounter / dspHz * 1000.0f);
-                    long del = (long)(req - (t - dspT0));
+                    long req = (long)(dspCounter / dspHz * 1000.0f);
+                    long del = req - (t - dspT0);
                     if (del > 1000 || del < -1000) {
                         dspT0 = orao.getMsec();
                         dspCounter = 0;
@@ -525,7 +525,7 @@ namespace OraoX
                 }
                 long t2 = orao.getMsec();
                 // Average frame rate since the last baseline reset.
-                if (t2 > dspT0) realDspHz = (float)dspCounter / ((t2 - dspT0) / 1000.0f); else realDspHz = 0;
+                if (t2 > dspT0) realDspHz = dspCounter / ((t2 - dspT0) / 1000.0f); else realDspHz = 0;
             }
             inLoop = false;
         }
