@@ -173,10 +173,10 @@ namespace OraoX
 		{
 			// The pointer index sits in bits 8-15 of the action. For PointerDown/PointerUp this
 			// selects the pointer that changed.
-			int ev_action = ((int)ev.Action & 0xff00) >> 8;
-			int pointerID = ev.GetPointerId (ev_action);
-			float x = ev.GetX (ev_action);
-			float y = ev.GetY (ev_action);
+			int pointerIndex = ((int)ev.Action & 0xff00) >> 8;
+			int pointerID = ev.GetPointerId (pointerIndex);
+			float x = ev.GetX (pointerIndex);
+			float y = ev.GetY (pointerIndex);
 			MotionEventActions actionMask = ev.Action & MotionEventActions.Mask;
 			int xy=0, ID=0;
 			switch (actionMask) {
@@ -214,14 +214,14 @@ namespace OraoX
 		/// as a decimal number, and 0 is used when parsing fails. The value indexes Keys directly,
 		/// so it must be below Keys.Length.
 		/// </summary>
-		void r1(string name,int idx,ISharedPreferences prefs)
+		void readButton(string name,int idx,ISharedPreferences prefs)
 		{
 		    bts[idx].enabled = prefs.GetBoolean ("btn_" + name, false);
 		    bts[idx].Label = prefs.GetString("btn_" + name + "_Label","");
 			string s = prefs.GetString ("btn_" + name + "_Key", "");
-			int val = (int)'0';
+			int val = '0';
 			if (s.Length == 1) {
-				val = (int)s [0];
+				val = s [0];
 			} else {	
 				try{
 					val = int.Parse (s);
@@ -244,15 +244,15 @@ namespace OraoX
 				return;
 			}
 			
-			r1("H1",0,prefs);
-			r1("H2",1,prefs);
-			r1("H3",2,prefs);
-			r1("H4",3,prefs);
-			r1("H5",4,prefs);
-			r1("V1",5,prefs);
-			r1("V2",6,prefs);
-			r1("V3",7,prefs);
-			r1("V4",8,prefs);
+			readButton("H1",0,prefs);
+			readButton("H2",1,prefs);
+			readButton("H3",2,prefs);
+			readButton("H4",3,prefs);
+			readButton("H5",4,prefs);
+			readButton("V1",5,prefs);
+			readButton("V2",6,prefs);
+			readButton("V3",7,prefs);
+			readButton("V4",8,prefs);
 		}
 		
 	}
