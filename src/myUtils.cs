@@ -104,15 +104,15 @@ namespace OraoX
 			isKeyboardVisible = false;
 		}
 		
-		public static void htmlMsg(Context A,string Title, string subTitle, string htmlMessage)
+		public static void htmlMsg(Context context,string Title, string subTitle, string htmlMessage)
 		{
-                AlertDialog.Builder builder = new AlertDialog.Builder(A); 
+                AlertDialog.Builder builder = new AlertDialog.Builder(context); 
 
                 builder.SetTitle(Title); 
                 builder.SetIcon(Android.Resource.Drawable.IcDialogInfo); 
                 builder.SetMessage(subTitle);
 
-                TextView messageText = new TextView(A); 
+                TextView messageText = new TextView(context); 
                 // The TextView renders the HTML. LinkMovementMethod makes the links in it
                 // clickable.
                 messageText.TextFormatted= Html.FromHtml(htmlMessage); 
