@@ -88,10 +88,10 @@ namespace OraoX
             if (processor.WavePtr < waveLEN)
             {
               // fill remainder of buffer upfront with last value
-              var lv = processor.WaveBuf[processor.WavePtr - 1];
+              var lastValue = processor.WaveBuf[processor.WavePtr - 1];
               for (int i = processor.WavePtr; i < waveLEN; i++)
               {
-                processor.WaveBuf[i] = lv;
+                processor.WaveBuf[i] = lastValue;
               }
             }
 
