@@ -444,7 +444,7 @@ namespace OraoX
 			PC--;
 			push(MSB(PC));
 			push(LSB(PC));
-			PC = (ushort)(ea);
+			PC = ea;
 		}
 
 		private void iLDA(byte mem)
@@ -584,7 +584,7 @@ namespace OraoX
 		}
 
 
-#region FirstPage
+#region /* Opcode handlers */
 		/* ADC ZP */
 		private void op65()
 		{
@@ -1342,7 +1342,7 @@ namespace OraoX
 		{
 			EA = WORD(M[PC++], M[PC++]);
 			clock += 3;
-			PC = (ushort)(EA);
+			PC = EA;
 		}
 
 		/* JMP IND */
