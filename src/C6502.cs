@@ -2162,14 +2162,14 @@ namespace OraoX
 			Bit = 1;
 		}
 
-		private bool Vm(byte mch)
+		private bool isPressed(byte code)
 		{
-			return KeyPressed[mch];
+			return KeyPressed[code];
 		}
 
-		private bool Vm(char mch)
+		private bool isPressed(char code)
 		{
-			return KeyPressed[mch];
+			return KeyPressed[code];
 		}
 
 		protected int checkKeys(ushort locationAddress)
@@ -2195,107 +2195,107 @@ namespace OraoX
 					{
 						// Rows with no entry in KeyBoardPorts are never reached.
 						case 0x87fc:
-							if (Vm(21) /*SP*/) bit_3 = 0;
-							if (Vm(19) /*K2*/) bit_1 = 0;
-							if (Vm(20) /*K1*/) bit_2 = 0;
-							if (Vm(22) /*CR*/) bit_0 = 0;
+							if (isPressed(21) /*SP*/) bit_3 = 0;
+							if (isPressed(19) /*K2*/) bit_1 = 0;
+							if (isPressed(20) /*K1*/) bit_2 = 0;
+							if (isPressed(22) /*CR*/) bit_0 = 0;
 							break;
 						case 0x87fd:
-							if (Vm(28) /*-*/) bit_3 = 0;
-							if (Vm(29) /*0*/) bit_1 = 0;
+							if (isPressed(28) /*-*/) bit_3 = 0;
+							if (isPressed(29) /*0*/) bit_1 = 0;
 							break;
 						case 0x87fa:
-							if (Vm(131) /*CLFT*/) bit_3 = 0;
-							if (Vm(132) /*CDWN*/) bit_1 = 0;
-							if (Vm(133) /*CUP*/) bit_2 = 0;
-							if (Vm(134) /*CRGT*/) bit_0 = 0;
+							if (isPressed(131) /*CLFT*/) bit_3 = 0;
+							if (isPressed(132) /*CDWN*/) bit_1 = 0;
+							if (isPressed(133) /*CUP*/) bit_2 = 0;
+							if (isPressed(134) /*CRGT*/) bit_0 = 0;
 							break;
 						case 0x87fb:
-							if (Vm(' ') /*F1*/) bit_3 = 0;
-							if (Vm(17) /*F2*/) bit_1 = 0;
+							if (isPressed(' ') /*F1*/) bit_3 = 0;
+							if (isPressed(17) /*F2*/) bit_1 = 0;
 							break;
 						case 0x87f8:
 						case 0x87f9:
 							break;
 						case 0x87f6:
-							if (Vm('R')) bit_3 = 0;
-							if (Vm('Z')) bit_1 = 0;
-							if (Vm('T')) bit_2 = 0;
-							if (Vm('6')) bit_0 = 0;
+							if (isPressed('R')) bit_3 = 0;
+							if (isPressed('Z')) bit_1 = 0;
+							if (isPressed('T')) bit_2 = 0;
+							if (isPressed('6')) bit_0 = 0;
 							break;
 						case 0x87f7:
-							if (Vm('5')) bit_3 = 0;
-							if (Vm('4')) bit_1 = 0;
+							if (isPressed('5')) bit_3 = 0;
+							if (isPressed('4')) bit_1 = 0;
 							break;
 						case 0x87ee:
-							if (Vm('O')) bit_3 = 0;
-							if (Vm('I')) bit_1 = 0;
-							if (Vm('U')) bit_2 = 0;
-							if (Vm('7')) bit_0 = 0;
+							if (isPressed('O')) bit_3 = 0;
+							if (isPressed('I')) bit_1 = 0;
+							if (isPressed('U')) bit_2 = 0;
+							if (isPressed('7')) bit_0 = 0;
 							break;
 						case 0x87ef:
-							if (Vm('8')) bit_3 = 0;
-							if (Vm('9')) bit_1 = 0;
+							if (isPressed('8')) bit_3 = 0;
+							if (isPressed('9')) bit_1 = 0;
 							break;
 						case 0x87de:
-							if (Vm('E')) bit_3 = 0;
-							if (Vm('Q')) bit_1 = 0;
-							if (Vm('W')) bit_2 = 0;
-							if (Vm('1')) bit_0 = 0;
+							if (isPressed('E')) bit_3 = 0;
+							if (isPressed('Q')) bit_1 = 0;
+							if (isPressed('W')) bit_2 = 0;
+							if (isPressed('1')) bit_0 = 0;
 							break;
 						case 0x87df:
-							if (Vm('2')) bit_3 = 0;
-							if (Vm('3')) bit_1 = 0;
+							if (isPressed('2')) bit_3 = 0;
+							if (isPressed('3')) bit_1 = 0;
 							break;
 						case 0x87be:
-							if (Vm('L')) bit_3 = 0;
-							if (Vm('J')) bit_1 = 0;
-							if (Vm('K')) bit_2 = 0;
-							if (Vm('M')) bit_0 = 0;
+							if (isPressed('L')) bit_3 = 0;
+							if (isPressed('J')) bit_1 = 0;
+							if (isPressed('K')) bit_2 = 0;
+							if (isPressed('M')) bit_0 = 0;
 							break;
 						case 0x87bf:
-							if (Vm(',')) bit_3 = 0;
-							if (Vm('.')) bit_1 = 0;
+							if (isPressed(',')) bit_3 = 0;
+							if (isPressed('.')) bit_1 = 0;
 							break;
 						case 0x877e:
-							if (Vm('D')) bit_3 = 0;
-							if (Vm('A')) bit_1 = 0;
-							if (Vm('S')) bit_2 = 0;
-							if (Vm('Y')) bit_0 = 0;
+							if (isPressed('D')) bit_3 = 0;
+							if (isPressed('A')) bit_1 = 0;
+							if (isPressed('S')) bit_2 = 0;
+							if (isPressed('Y')) bit_0 = 0;
 							break;
 						case 0x877f:
-							if (Vm('X')) bit_3 = 0;
-							if (Vm('C')) bit_1 = 0;
+							if (isPressed('X')) bit_3 = 0;
+							if (isPressed('C')) bit_1 = 0;
 							break;
 						case 0x86fe:
-							if (Vm('F')) bit_3 = 0;
-							if (Vm('H')) bit_1 = 0;
-							if (Vm('G')) bit_2 = 0;
-							if (Vm('N')) bit_0 = 0;
+							if (isPressed('F')) bit_3 = 0;
+							if (isPressed('H')) bit_1 = 0;
+							if (isPressed('G')) bit_2 = 0;
+							if (isPressed('N')) bit_0 = 0;
 							break;
 						case 0x86ff:
-							if (Vm('B')) bit_3 = 0;
-							if (Vm('V')) bit_1 = 0;
+							if (isPressed('B')) bit_3 = 0;
+							if (isPressed('V')) bit_1 = 0;
 							break;
 						case 0x85fe:
-							if (Vm(';')) bit_3 = 0;
-							if (Vm('\'')) bit_1 = 0;
-							if (Vm('/')) bit_2 = 0;
-							if (Vm('`')) bit_0 = 0;
+							if (isPressed(';')) bit_3 = 0;
+							if (isPressed('\'')) bit_1 = 0;
+							if (isPressed('/')) bit_2 = 0;
+							if (isPressed('`')) bit_0 = 0;
 							break;
 						case 0x85ff:
-							if (Vm(8) /*DEL*/) bit_3 = 0;
-							if (Vm('\\')) bit_1 = 0;
+							if (isPressed(8) /*DEL*/) bit_3 = 0;
+							if (isPressed('\\')) bit_1 = 0;
 							break;
 						case 0x83fe:
-							if (Vm('P')) bit_3 = 0;
-							if (Vm(']')) bit_1 = 0;
-							if (Vm('[')) bit_2 = 0;
-							if (Vm('=')) bit_0 = 0;
+							if (isPressed('P')) bit_3 = 0;
+							if (isPressed(']')) bit_1 = 0;
+							if (isPressed('[')) bit_2 = 0;
+							if (isPressed('=')) bit_0 = 0;
 							break;
 						case 0x83ff:
-							if (Vm('-')) bit_3 = 0;
-							if (Vm('0')) bit_1 = 0;
+							if (isPressed('-')) bit_3 = 0;
+							if (isPressed('0')) bit_1 = 0;
 							break;
 					}
 					// kbdReads counts keyboard row reads only. Tape and plain memory reads do not
